@@ -74,8 +74,9 @@ namespace SendToNotes
                     if (filename.IndexOf(".pwi") == -1) filename = filename + ".pwi";
                 }
                 // Attributes are reset to Normal before opening, because a .pwi note is left
-                // read-only after each write and the append would otherwise fail.
-                File.SetAttributes(briefcasePath + filename, FileAttributes.Normal);
+                // read-only after each write and the append would otherwise fail. A note that does
+                // not exist yet has none to reset and is created by the writer.
+                if (File.Exists(briefcasePath + filename)) File.SetAttributes(briefcasePath + filename, FileAttributes.Normal);
                 // The writer appends with UTF-16 (Encoding.Unicode).
                 StreamWriter sw = new StreamWriter(briefcasePath + filename, true, Encoding.Unicode);
                 // Each entry is a date and time line with the url, then the text, then two blank
@@ -206,8 +207,8 @@ namespace SendToNotes
             string briefcasePath = "";
             briefcasePath = readApplicationConfigPathOverride();
 
-            // read the briefcase path from the registry
-            briefcasePath = readLocalPCRegistry();
+            // read the briefcase path from the registry when no override is set
+            if (briefcasePath.Length == 0) briefcasePath = readLocalPCRegistry();
             if (testPath(briefcasePath))
             {
                 return briefcasePath ;
