@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 
 namespace SendToNotes.Tests
 {
@@ -90,8 +89,6 @@ namespace SendToNotes.Tests
 
         public void Dispose()
         {
-            foreach (string path in Directory.GetFiles(Root, "*", SearchOption.AllDirectories))
-                File.SetAttributes(path, FileAttributes.Normal);
             Directory.Delete(Root, true);
         }
 
