@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace SendToNotes.Tests
 {
@@ -32,9 +33,7 @@ namespace SendToNotes.Tests
         // Records an ActiveSync partnership in this sandbox's registry through the stand-in.
         public void RecordPartnership(params string[] args)
         {
-            var start = new ProcessStartInfo("sh") { UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(RepoRoot, "stubs", "record-partnership.sh"));
-            foreach (string arg in args) start.ArgumentList.Add(arg);
+            var start = new ProcessStartInfo("sh", args.Prepend(Path.Combine(RepoRoot, "stubs", "record-partnership.sh")));
             start.Environment["HOME"] = Home;
             using (Process process = Process.Start(start))
             {
@@ -47,9 +46,7 @@ namespace SendToNotes.Tests
         // Returns the message of the box it shows, closed here, or null when it ends without one.
         public string Send(string deviceId, params string[] args)
         {
-            var start = new ProcessStartInfo("mono") { UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(Root, "SendToNotes.exe"));
-            foreach (string arg in args) start.ArgumentList.Add(arg);
+            var start = new ProcessStartInfo("mono", args.Prepend(Path.Combine(Root, "SendToNotes.exe")));
             start.Environment["HOME"] = Home;
             start.Environment["MONO_IOMAP"] = "all";
             start.Environment["LANG"] = "C";
@@ -94,8 +91,7 @@ namespace SendToNotes.Tests
 
         static string Tool(string name, params string[] args)
         {
-            var start = new ProcessStartInfo(name) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string arg in args) start.ArgumentList.Add(arg);
+            var start = new ProcessStartInfo(name, args) { RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process process = Process.Start(start))
             {
                 var output = process.StandardOutput.ReadToEndAsync();
