@@ -135,9 +135,9 @@ namespace SendToNotes
                     string file = filename.Substring(0, filename.Length - filenumber.Length);
                     try
                     {
-                        // The parse goes through Int16. An unparsable number is caught below and
-                        // returns the name unchanged.
-                        int count = Convert.ToInt16(filenumber, CultureInfo.CurrentCulture);
+                        // The parse goes through Int32, the type of count. A number too large even
+                        // for it throws, and that error reaches the message box in Main.
+                        int count = Convert.ToInt32(filenumber, CultureInfo.CurrentCulture);
                         count = count + 1;
                         // The incremented number replaces the old digits, so "notes9" becomes
                         // "notes10".
