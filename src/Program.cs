@@ -100,7 +100,7 @@ namespace SendToNotes
             {
                 // Every failure in Main ends in this message box rather than an unhandled
                 // exception.
-                MessageBox.Show("Error:" + ex.Message.ToString(CultureInfo.CurrentCulture), "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+                MessageBox.Show("Error:" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
             }
 
         }
@@ -221,7 +221,7 @@ namespace SendToNotes
             if (briefcasePathArray.Length > 0 && briefcasePathArray[0].CompareTo('\\') == 0)  // on pocketpc the path starts with a \ --> add the path of my documents
             { 
                 // path from the register doesn't work based on the operating system
-                string mydocApath = Environment.GetFolderPath(Environment.SpecialFolder.Personal).ToString();
+                string mydocApath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 if (mydocApath.Length == 0)
                 {
                     MessageBox.Show("Error no path to My Documents found.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
