@@ -204,8 +204,7 @@ namespace SendToNotes
         // find the local briefcase path
         private static string getLocalbriefcasePath()
         {
-            string briefcasePath = "";
-            briefcasePath = readApplicationConfigPathOverride();
+            string briefcasePath = readApplicationConfigPathOverride();
 
             // read the briefcase path from the registry when no override is set
             if (briefcasePath.Length == 0) briefcasePath = readLocalPCRegistry();
@@ -249,9 +248,7 @@ namespace SendToNotes
                 // A missing key or an unreadable config yields "", which callers treat as "not
                 // set".
                 AppSettingsReader configs = new AppSettingsReader ( );
-                String settings = "";
-                settings = configs.GetValue (key, typeof (string)).ToString ( );
-                return settings;
+                return configs.GetValue (key, typeof (string)).ToString ( );
             }
             catch (ConfigurationException)
             {
@@ -288,7 +285,6 @@ namespace SendToNotes
             try
             {
                 rk = Registry.CurrentUser;
-                subKey = null;
                 subKey = rk.OpenSubKey("SOFTWARE\\Microsoft\\Windows CE Services\\");
                 String devicename = subKey.GetValue("Last Device").ToString();
                 // close the active subkey
@@ -396,9 +392,8 @@ namespace SendToNotes
                 if (stderrdata.Length != 0) return false;
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string error = e.Message.ToString();
                 return false;
             }
 
