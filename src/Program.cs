@@ -191,12 +191,12 @@ namespace SendToNotes
         private static bool createANewNoteEachTime()
         {
             // An empty or missing setting means the same note file is reused.
-            string presult = readApplicationConfigNewNoteEachTime();
-            if (presult.Length != 0)
+            string setting = readApplicationConfigNewNoteEachTime();
+            if (setting.Length != 0)
             {
                 // Convert.ToBoolean accepts "true" or "false" in any case. Any other value throws,
                 // and that error reaches the message box in Main.
-                return System.Convert.ToBoolean(presult, CultureInfo.CurrentCulture);
+                return System.Convert.ToBoolean(setting, CultureInfo.CurrentCulture);
             }
             return false;
         }
@@ -220,13 +220,13 @@ namespace SendToNotes
             if (briefcasePathArray.Length > 0 && briefcasePathArray[0].CompareTo('\\') == 0)  // on pocketpc the path starts with a \ --> add the path of my documents
             { 
                 // path from the register doesn't work based on the operating system
-                string mydocApath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                if (mydocApath.Length == 0)
+                string mydocPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                if (mydocPath.Length == 0)
                 {
                     MessageBox.Show("Error no path to My Documents found.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
                 }
-                // briefcasePath found, add this path to the mydocApath
-                briefcasePath = mydocApath + briefcasePath;
+                // briefcasePath found, add this path to the mydocPath
+                briefcasePath = mydocPath + briefcasePath;
                 if (testPath(briefcasePath))
                 {
                     return briefcasePath;
